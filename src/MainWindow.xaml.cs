@@ -92,6 +92,7 @@ namespace OBNELIN.LicenceManager
             {
                 Licence = "None";
             }
+            SerialNumber = (items.FirstOrDefault(x => x.Feature == LicenseFeature.GUI) ?? items.FirstOrDefault(x => x.Feature == LicenseFeature.SDK) ?? items.FirstOrDefault())?.SerialNumber;
             Licence += string.Format("\t({0})", SerialNumber);
 
             // Clears first so that Refresh replaces the groups instead of appending to them.
