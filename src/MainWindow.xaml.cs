@@ -54,9 +54,8 @@ namespace OBNELIN.LicenceManager
             // read the values already set once DataContext is assigned.
             QueryLicenses();
 
-            Assembly a = Assembly.GetAssembly(typeof(MainWindow));
             // Three parts give major.minor.build, e.g. 2.5.1 for assembly version 2.5.1.0.
-            Version = a.GetName().Version.ToString(3);
+            Version = Assembly.GetAssembly(typeof(MainWindow)).GetName().Version.ToString(3);
 
             DataContext = this;
             InitializeComponent();
