@@ -119,9 +119,9 @@ namespace OBNELIN.LicenceManager
                 return;
             }
 
-            string r = _licenceManager.GenerateLicenseRequest(path);
+            string requestFile = _licenceManager.GenerateLicenseRequest(path);
 
-            MessageBox.Show("Successfully generated license request: " + r, "Success", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show("Successfully generated license request: " + requestFile, "Success", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void OnActivateLicence(object sender, RoutedEventArgs e)
